@@ -1,0 +1,80 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Xunit;
+
+namespace Tests {
+    // Runs the built programs as their users do, in folders under a fresh root, against the
+    // stand-in server over root/srv. Every run is in a zone off UTC.
+    public sealed class JobTests : IDisposable {
+        readonly string root = Directory.CreateTempSubdirectory().FullName;
+        readonly string url;
+        readonly Process server;
+
+        public JobTests() {
+            TcpListener free = new(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            url = $"http://127.0.0.1:{port}/";
+            server = Start("PackServer.dll", "", Directory.CreateDirectory(Path.Combine(root, "srv")).FullName, port.ToString());
+            server.StandardOutput.ReadLine(); // it prints a line once it listens
+        }
+
+        public void Dispose() {
+            server.Kill();
+            Directory.Delete(root, true);
+        }
+
+        Process Start(string program, string folder, params string[] args) {
+            ProcessStartInfo info = new("dotnet") { WorkingDirectory = Path.Combine(root, folder), RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["PM_REPO_URL"] = url;
+            info.Environment["CURSEFORGE_API"] = url.TrimEnd('/');
+            info.Environment["TZ"] = "Asia/Tokyo";
+            return Process.Start(info);
+        }
+
+        (int code, string output) Run(string program, string folder, params string[] args) {
+            using Process process = Start(program, folder, args);
+            Task<string> error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd() + error.Result;
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+
+        void Put(string path, string text) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path)));
+            File.WriteAllText(Path.Combine(root, path), text);
+        }
+
+        string Read(string path) => File.Exists(Path.Combine(root, path)) ? File.ReadAllText(Path.Combine(root, path)) : null;
+
+        static string Line(string file, string status, string sha1 = "") =>
+            JsonSerializer.Serialize(new { file, status, sha1, lastModified = "2020-01-01T00:00:00Z", curseforgeIndex = (string)null });
+
+        const string CurseForgeEntry = """[{"file": "mods/cf.jar", "status": "new", "sha1": "", "curseforgeIndex": "55"}]""";
+
+        // 001 runs in base/a/b, so its base folder is base/.
+        (int code, string output) Sync(params string[] lines) {
+            Put("base/a/b/PM/SpecialFiles.txt", string.Join("\n\n", lines));
+            return Run("FirstProgram.dll", "base/a/b");
+        }
+
+        (int code, string output) Update(string entries, string platform = """{"id": "7", "pack": "p", "key": "k"}""") {
+            Put("srv/pack/modpacklist.json", $$"""{"platform": {{platform}}}""");
+            Put("srv/pack/json/1.0.json", entries);
+            Directory.CreateDirectory(Path.Combine(root, "work"));
+            return Run("updater.dll", "work", url + "pack", "1.0");
+        }
+
+        [Fact]
+        public void UpdaterWithOneArgumentPrintsUsage() {
+            Assert.Contains("Expected 2 arguments. Usage: updater repo_path version", Run("updater.dll", "", "1.0").output);
+        }
+    }
+}
