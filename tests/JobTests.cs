@@ -73,6 +73,43 @@ namespace Tests {
         }
 
         [Fact]
+        public void SyncDownloadsMissingFilesIntoNewFolders() {
+            Put("srv/config/a/b.cfg", "served");
+            Sync(Line("config/a/b.cfg", "new"));
+            Assert.Equal("served", Read("base/config/a/b.cfg"));
+        }
+
+        [Fact]
+        public void SyncReplacesAFileOnlyWhenBothHashAndWriteTimeDiffer() {
+            foreach (string name in new[] { "edited", "samehash", "sametime" }) {
+                Put("srv/" + name, "served");
+                Put("base/" + name, "local");
+            }
+            File.SetLastWriteTimeUtc(Path.Combine(root, "base/sametime"), new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            Sync(Line("edited", "changed"), Line("samehash", "changed", Convert.ToHexString(SHA1.HashData("local"u8))), Line("sametime", "changed"));
+            Assert.Equal("served", Read("base/edited"));
+            Assert.Equal("local", Read("base/samehash"));
+            Assert.Equal("local", Read("base/sametime"));
+        }
+
+        [Fact]
+        public void SyncDeletesFilesListedAsDeleted() {
+            Put("base/old.cfg", "local");
+            Sync(Line("old.cfg", "deleted"));
+            Assert.Null(Read("base/old.cfg"));
+        }
+
+        [Fact]
+        public void SyncSkipsPathsLeavingTheBaseFolderAndStopsCleanlyOnARefusedDownload() {
+            Put("srv/x", "served");
+            var (code, output) = Sync(Line("../x", "new"), Line("missing.cfg", "new"));
+            Assert.Null(Read("x"));
+            Assert.Contains("Exception Caught!", output);
+            Assert.Contains("Message :Response status code does not indicate success: 404", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
         public void UpdaterWithOneArgumentPrintsUsage() {
             Assert.Contains("Expected 2 arguments. Usage: updater repo_path version", Run("updater.dll", "", "1.0").output);
         }

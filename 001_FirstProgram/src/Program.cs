@@ -19,7 +19,7 @@ namespace FirstProgram {
     class Program {
         static async Task Main(string[] args) {
             List<Entry> entries = new();
-            System.IO.StreamReader sr = new(Directory.GetCurrentDirectory() + @"\PM\SpecialFiles.txt");
+            System.IO.StreamReader sr = new(Directory.GetCurrentDirectory() + @"/PM/SpecialFiles.txt");
             while (!sr.EndOfStream) {
                 string[] fileContents = new[] { sr.ReadLine() };
                 // Each non-blank line holds one JSON Entry, and blank lines are skipped.
@@ -31,14 +31,15 @@ namespace FirstProgram {
             // Only HTTP failures are caught, so any other exception ends the run.
             try {
                 using HttpClient http = new();
-                string baseDir = Path.GetFullPath(Directory.GetCurrentDirectory() + @"..\..\..\");
+                string repoUrl = Environment.GetEnvironmentVariable("PM_REPO_URL") ?? "https://raw.githubusercontent.com/example-group/PM/main/";
+                string baseDir = Path.GetFullPath(Directory.GetCurrentDirectory() + @"../../../");
                 // The trailing separator makes the prefix check reject sibling folders whose names
                 // merely start with the same text.
                 if (!Path.EndsInDirectorySeparator(baseDir))
                     baseDir += Path.DirectorySeparatorChar;
                 foreach (Entry entry in entries) {
-                    // Paths in the list use forward slashes and are converted to backslashes here.
-                    string path = Directory.GetCurrentDirectory() + @"..\..\..\" + entry.file.Replace('/', '\\');
+                    // Paths in the list use forward slashes and are converted to the platform's separator here.
+                    string path = Directory.GetCurrentDirectory() + @"../../../" + entry.file.Replace('/', Path.DirectorySeparatorChar);
                     // Skip any entry whose resolved path falls outside baseDir, so a ".." in the
                     // list cannot reach files elsewhere.
                     if (!Path.GetFullPath(path).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
@@ -66,16 +67,16 @@ namespace FirstProgram {
 
                         // Re-download only when both the hash and the write time differ. If either
                         // one matches, the local file is kept.
-                        if (File.GetLastWriteTimeUtc(path) != DateTime.Parse(entry.lastModified, CultureInfo.InvariantCulture).ToLocalTime() && edited == true) {
+                        if (File.GetLastWriteTime(path) != DateTime.Parse(entry.lastModified, CultureInfo.InvariantCulture).ToLocalTime() && edited == true) {
                             File.Delete(path);
-                            System.IO.File.WriteAllBytes(path, await http.GetByteArrayAsync("https://raw.githubusercontent.com/example-group/PM/main/" + entry.file));
+                            System.IO.File.WriteAllBytes(path, await http.GetByteArrayAsync(repoUrl + entry.file));
                         } else
                             continue;
                     } else {
                         FileInfo info = new(path);
                         // Creates any missing parent folders before the write.
                         info.Directory.Create();
-                        System.IO.File.WriteAllBytes(path, await http.GetByteArrayAsync("https://raw.githubusercontent.com/example-group/PM/main/" + entry.file));
+                        System.IO.File.WriteAllBytes(path, await http.GetByteArrayAsync(repoUrl + entry.file));
                     }
                 }
             } catch (HttpRequestException e) {
