@@ -113,5 +113,40 @@ namespace Tests {
         public void UpdaterWithOneArgumentPrintsUsage() {
             Assert.Contains("Expected 2 arguments. Usage: updater repo_path version", Run("updater.dll", "", "1.0").output);
         }
+
+        [Fact]
+        public void UpdaterDownloadsNewAndChangedRepositoryFilesIntoTemp() {
+            Put("srv/pack/files/mods/a.jar/s1", "a");
+            Put("srv/pack/files/config/b.cfg/s2", "b");
+            Put("srv/pack/files/mods/old.jar/s3", "old");
+            Update("""[{"file": "mods/a.jar", "status": "new", "sha1": "s1"}, {"file": "config/b.cfg", "status": "changed", "sha1": "s2"}, {"file": "mods/old.jar", "status": "deleted", "sha1": "s3"}]""");
+            Assert.Equal("a", Read("work/temp/mods/a.jar"));
+            Assert.Equal("b", Read("work/temp/config/b.cfg"));
+            Assert.Null(Read("work/temp/mods/old.jar"));
+        }
+
+        [Fact]
+        public void UpdaterEndsOnAFileOutsideTemp() {
+            var (code, output) = Update("""[{"file": "../../x.txt", "status": "new", "sha1": "s1"}]""");
+            Assert.Contains("File path '../../x.txt' is outside of 'temp/'", output);
+            Assert.NotEqual(0, code);
+            Assert.Null(Read("x.txt"));
+        }
+
+        [Fact]
+        public void UpdaterFetchesCurseForgeFilesThroughTheApi() {
+            Put("srv/curseforge/7/55/cf-1.jar", "cf");
+            var (_, output) = Update(CurseForgeEntry);
+            Assert.Equal("cf", Read("work/cf-1.jar"));
+            Assert.Contains("mods/cf.jar finished downloading", output);
+        }
+
+        [Fact]
+        public void UpdaterEndsWithTheApisRefusalForAPackWithoutKey() {
+            Put("srv/curseforge/7/55/cf-1.jar", "cf");
+            var (_, output) = Update(CurseForgeEntry, """{"id": "7", "pack": "p"}""");
+            Assert.Contains("403", output);
+            Assert.Null(Read("work/cf-1.jar"));
+        }
     }
 }

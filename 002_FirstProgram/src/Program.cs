@@ -67,7 +67,8 @@ namespace FirstProgram{
                         string fileID = e.curseforgeIndex;
 
                         // Construct CurseForge API request
-                        var request = new HttpRequestMessage(HttpMethod.Get, $"https://api.curseforge.com/v1/mods/{id}/files/{fileID}/download-url");
+                        string api = Environment.GetEnvironmentVariable("CURSEFORGE_API") ?? "https://api.curseforge.com";
+                        var request = new HttpRequestMessage(HttpMethod.Get, $"{api}/v1/mods/{id}/files/{fileID}/download-url");
                         request.Headers.TryAddWithoutValidation("X-Api-Key", key); 
                         request.Headers.TryAddWithoutValidation("Accept", "*/*"); 
                         var response = await httpClient.SendAsync(request);
@@ -86,6 +87,7 @@ namespace FirstProgram{
                     } else {
                         // Download file directly from repo
                         string temp = $"{repoPath}/files/{e.file}/{e.sha1}";
+                        Directory.CreateDirectory(Path.GetDirectoryName(ResolveInside(destDir, e.file)));
                         using var repoFile = new FileStream(ResolveInside(destDir, e.file), FileMode.Create);
                         await (await httpClient.GetStreamAsync(temp)).CopyToAsync(repoFile);
                     }
