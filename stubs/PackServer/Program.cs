@@ -22,15 +22,16 @@ namespace PackServer {
                 Match api = Regex.Match(path, "^/v1/mods/([^/]+)/files/([^/]+)/download-url$");
                 if (api.Success) {
                     string folder = $"curseforge/{api.Groups[1].Value}/{api.Groups[2].Value}/";
-                    string file = Directory.Exists(Path.Combine(root, folder)) ? Directory.GetFiles(Path.Combine(root, folder)).FirstOrDefault() : null;
+                    string local = Path.Combine(root, folder);
+                    string file = Directory.Exists(local) ? Directory.GetFiles(local).FirstOrDefault() : null;
                     if (string.IsNullOrEmpty(context.Request.Headers["X-Api-Key"]))
                         context.Response.StatusCode = 403;
                     else if (file == null)
                         context.Response.StatusCode = 404;
                     else
                         body = JsonSerializer.SerializeToUtf8Bytes(new { data = prefix + folder + Path.GetFileName(file) });
-                } else if (File.Exists(Path.Combine(root, path.TrimStart('/'))))
-                    body = File.ReadAllBytes(Path.Combine(root, path.TrimStart('/')));
+                } else if (File.Exists(root + path))
+                    body = File.ReadAllBytes(root + path);
                 else
                     context.Response.StatusCode = 404;
                 if (body != null)
