@@ -95,7 +95,7 @@ namespace Tests {
         [Fact]
         public void SyncDeletesFilesListedAsDeleted() {
             Put("base/old.cfg", "local");
-            Sync(Line("old.cfg", "deleted"));
+            Sync(Line("gone/old.cfg", "deleted"), Line("old.cfg", "deleted"));
             Assert.Null(Read("base/old.cfg"));
         }
 
@@ -136,6 +136,7 @@ namespace Tests {
         [Fact]
         public void UpdaterFetchesCurseForgeFilesThroughTheApi() {
             Put("srv/curseforge/7/55/cf-1.jar", "cf");
+            Put("work/cf-1.jar", "from an earlier run");
             var (_, output) = Update(CurseForgeEntry);
             Assert.Equal("cf", Read("work/cf-1.jar"));
             Assert.Contains("mods/cf.jar finished downloading", output);

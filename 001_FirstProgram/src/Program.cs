@@ -45,7 +45,8 @@ namespace FirstProgram {
                     if (!Path.GetFullPath(path).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                         continue;
                     if (entry.status == "deleted") {
-                        File.Delete(path);
+                        if (File.Exists(path))
+                            File.Delete(path);
                         continue;
                     }
 

@@ -81,7 +81,7 @@ namespace FirstProgram{
                         request.Headers.TryAddWithoutValidation("Accept", "*/*"); 
                         response = await httpClient.SendAsync(request);
                         response.EnsureSuccessStatusCode();
-                        using var fs = new FileStream(fileURL.Substring(sendIndex, fileURL.Length - sendIndex), FileMode.CreateNew);
+                        using var fs = new FileStream(fileURL.Substring(sendIndex, fileURL.Length - sendIndex), FileMode.Create);
                         await (await response.Content.ReadAsStreamAsync()).CopyToAsync(fs);
                         Console.WriteLine($"{e.file} finished downloading");
                     } else {
@@ -89,7 +89,8 @@ namespace FirstProgram{
                         string temp = $"{repoPath}/files/{e.file}/{e.sha1}";
                         Directory.CreateDirectory(Path.GetDirectoryName(ResolveInside(destDir, e.file)));
                         using var repoFile = new FileStream(ResolveInside(destDir, e.file), FileMode.Create);
-                        await (await httpClient.GetStreamAsync(temp)).CopyToAsync(repoFile);
+                        using var repoStream = await httpClient.GetStreamAsync(temp);
+                        await repoStream.CopyToAsync(repoFile);
                     }
                 }
             }
