@@ -21,11 +21,11 @@ namespace FirstProgram {
             List<Entry> entries = new();
             System.IO.StreamReader sr = new(Directory.GetCurrentDirectory() + @"/PM/SpecialFiles.txt");
             while (!sr.EndOfStream) {
-                string[] fileContents = new[] { sr.ReadLine() };
+                string line = sr.ReadLine();
                 // Each non-blank line holds one JSON Entry, and blank lines are skipped.
-                if (fileContents[0] == "" || fileContents == null)
+                if (line == "" || line == null)
                     continue;
-                entries.Add(JsonSerializer.Deserialize<Entry>(fileContents[0]));
+                entries.Add(JsonSerializer.Deserialize<Entry>(line));
             }
 
             // Only HTTP failures are caught, so any other exception ends the run.

@@ -76,20 +76,20 @@ namespace FirstProgram{
                         string fileURL = JsonNode.Parse(await response.Content.ReadAsStringAsync())["data"].ToString();
 
                         // Set up file download
-                        int sendIndex = fileURL.LastIndexOf("/") + 1;
+                        int nameStart = fileURL.LastIndexOf("/") + 1;
                         request = new HttpRequestMessage(HttpMethod.Get, fileURL);
                         request.Headers.TryAddWithoutValidation("Accept", "*/*"); 
                         response = await httpClient.SendAsync(request);
                         response.EnsureSuccessStatusCode();
-                        using var fs = new FileStream(fileURL.Substring(sendIndex, fileURL.Length - sendIndex), FileMode.Create);
+                        using var fs = new FileStream(fileURL.Substring(nameStart, fileURL.Length - nameStart), FileMode.Create);
                         await (await response.Content.ReadAsStreamAsync()).CopyToAsync(fs);
                         Console.WriteLine($"{e.file} finished downloading");
                     } else {
                         // Download file directly from repo
-                        string temp = $"{repoPath}/files/{e.file}/{e.sha1}";
+                        string fileURL = $"{repoPath}/files/{e.file}/{e.sha1}";
                         Directory.CreateDirectory(Path.GetDirectoryName(ResolveInside(destDir, e.file)));
                         using var repoFile = new FileStream(ResolveInside(destDir, e.file), FileMode.Create);
-                        using var repoStream = await httpClient.GetStreamAsync(temp);
+                        using var repoStream = await httpClient.GetStreamAsync(fileURL);
                         await repoStream.CopyToAsync(repoFile);
                     }
                 }
